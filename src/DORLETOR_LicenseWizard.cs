@@ -368,10 +368,10 @@ namespace TeldeDex
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private byte[] TruncateHash(string key, int length)
         {
-            SHA1CryptoServiceProvider sHA1CryptoServiceProvider = new SHA1CryptoServiceProvider();
+            SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
             byte[] bytes = Encoding.Unicode.GetBytes(key);
-            byte[] array = sHA1CryptoServiceProvider.ComputeHash(bytes);
-            return (byte[])Utils.CopyArray(array, new byte[checked(length - 1 + 1)]);
+            byte[] hash = sha1.ComputeHash(bytes);
+            return (byte[])Utils.CopyArray(hash, new byte[length]);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -398,11 +398,11 @@ namespace TeldeDex
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string DecryptData(string encryptedtext)
         {
-            byte[] array = Convert.FromBase64String(encryptedtext);
+            byte[] encryptedBytes = Convert.FromBase64String(encryptedtext);
             MemoryStream memoryStream = new MemoryStream();
             using (CryptoStream cryptoStream = new CryptoStream(memoryStream, this.tripleDes.CreateDecryptor(), CryptoStreamMode.Write))
             {
-                cryptoStream.Write(array, 0, array.Length);
+                cryptoStream.Write(encryptedBytes, 0, encryptedBytes.Length);
                 cryptoStream.FlushFinalBlock();
             }
             return Encoding.Unicode.GetString(memoryStream.ToArray());
